@@ -9,8 +9,8 @@ using System.Windows.Forms;
 namespace AppGuard.SessionHelper;
 
 /// <summary>
-/// Listens on the per-session pipe for AUTH_REQUEST messages from the service.
-/// When one arrives, shows the AuthDialog and sends back AUTH_RESPONSE.
+/// Listens on the per-session pipe for AuthRequired messages from the service.
+/// When one arrives, shows the AuthDialog and sends back AuthResponse.
 /// </summary>
 public sealed class PipeListenerService : IDisposable
 {
@@ -37,14 +37,14 @@ public sealed class PipeListenerService : IDisposable
 
     private Task HandleMessageAsync(IpcMessage message)
     {
-        if (message.Type != IpcMessageType.AUTH_REQUEST)
+        if (message.Type != IpcMessageType.AuthRequired)
         {
             return Task.CompletedTask;
         }
 
         // RunContinuationsAsynchronously keeps the pipe worker's continuation off the UI thread
         // when the dialog finishes there.
-        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         // async void is needed to run as a UI-thread Action; every exception is caught into tcs so
         // none escapes to the message loop.
@@ -55,7 +55,7 @@ public sealed class PipeListenerService : IDisposable
                 // ConfigureAwait(true) keeps the remaining steps, including the MessageBox, on the
                 // UI thread.
                 await ShowAuthDialogAsync(message).ConfigureAwait(true);
-                tcs.SetResult();
+                tcs.SetResult(true);
             }
             catch (Exception ex)
             {
@@ -154,7 +154,7 @@ public static class ServiceClient
             serviceList,
             new IpcMessage
             {
-                Type = IpcMessageType.VERIFY_PASSWORD,
+                Type = IpcMessageType.VerifyPassword,
                 RequestId = Guid.NewGuid().ToString("N"),
                 Password = password
             },
@@ -169,7 +169,7 @@ public static class ServiceClient
         var serviceList = IpcConstants.GetServicePipeName();
         var message = new IpcMessage
         {
-            Type = IpcMessageType.AUTH_RESPONSE,
+            Type = IpcMessageType.AuthResponse,
             RequestId = requestId,
             Success = approved
         };
@@ -185,7 +185,7 @@ public static class ServiceClient
             IpcConstants.GetServicePipeName(),
             new IpcMessage
             {
-                Type = IpcMessageType.GET_CONFIG,
+                Type = IpcMessageType.GetConfig,
                 RequestId = Guid.NewGuid().ToString("N"),
                 Password = password
             },
@@ -210,7 +210,7 @@ public static class ServiceClient
             IpcConstants.GetServicePipeName(),
             new IpcMessage
             {
-                Type = IpcMessageType.SAVE_CONFIG,
+                Type = IpcMessageType.SaveConfig,
                 RequestId = Guid.NewGuid().ToString("N"),
                 Password = password,
                 ConfigJson = AppGuard.Core.Config.ConfigStore.Serialize(config)
@@ -225,7 +225,7 @@ public static class ServiceClient
     {
         await NamedPipeMessenger.SendAsync(
             IpcConstants.GetServicePipeName(),
-            new IpcMessage { Type = IpcMessageType.NOTIFY_CONFIG },
+            new IpcMessage { Type = IpcMessageType.ConfigUpdated },
             cancellationToken);
     }
 
@@ -233,10 +233,10 @@ public static class ServiceClient
     {
         var response = await NamedPipeMessenger.SendAndReceiveAsync(
             IpcConstants.GetServicePipeName(),
-            new IpcMessage { Type = IpcMessageType.PING },
+            new IpcMessage { Type = IpcMessageType.Ping },
             cancellationToken);
 
-        return response?.Type == IpcMessageType.PING_RESPONSE;
+        return response?.Type == IpcMessageType.Pong;
     }
 
     public static async Task NotifyHelperReadyAsync(int sessionId, CancellationToken cancellationToken = default)
@@ -245,7 +245,7 @@ public static class ServiceClient
         {
             await NamedPipeMessenger.SendAsync(
                 IpcConstants.GetServicePipeName(),
-                new IpcMessage { Type = IpcMessageType.HELPER_READY, SessionId = sessionId },
+                new IpcMessage { Type = IpcMessageType.HelperReady, SessionId = sessionId },
                 cancellationToken);
         }
         catch
@@ -262,7 +262,7 @@ public static class ServiceClient
             IpcConstants.GetServicePipeName(),
             new IpcMessage
             {
-                Type = IpcMessageType.GET_ALLOWLIST,
+                Type = IpcMessageType.GetAllowList,
                 RequestId = Guid.NewGuid().ToString("N"),
                 Password = password
             },
@@ -291,7 +291,7 @@ public static class ServiceClient
             IpcConstants.GetServicePipeName(),
             new IpcMessage
             {
-                Type = IpcMessageType.CLEAR_ALLOWLIST,
+                Type = IpcMessageType.ClearAllowList,
                 RequestId = Guid.NewGuid().ToString("N"),
                 Password = password
             },

@@ -43,7 +43,9 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
 
         // A zero here still ends startup with an exception rather than a tray icon nobody can see.
-        if (_sessionId == 0 || !Environment.UserInteractive)
+        // Mono's Environment.UserInteractive is always false, so under Mono the session counts as
+        // interactive.
+        if (_sessionId == 0 || !(Environment.UserInteractive || Type.GetType("Mono.Runtime") != null))
         {
             throw new InvalidOperationException(
                 "AppGuard Session Helper must run in an interactive user session to show the tray icon.");
