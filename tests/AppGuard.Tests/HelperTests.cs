@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -68,6 +70,14 @@ public sealed class HelperTests : IDisposable
         _answerPing = true;
         OnUi(() => Invoke("OnHealthTimerTick", null, EventArgs.Empty));
         WaitFor(() => TrayIcon.Text == "AppGuard - Running" ? TrayIcon : null);
+
+        // A reply that is no message at all is an error, which the tray shows too.
+        _serviceCts.Cancel();
+        using var garbled = new NamedPipeServerStream(IpcConstants.GetServicePipeName(), PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+        OnUi(() => Invoke("OnHealthTimerTick", null, EventArgs.Empty));
+        garbled.WaitForConnection();
+        garbled.Write(Encoding.UTF8.GetBytes("garbled\n"), 0, 8);
+        WaitFor(() => TrayIcon.Text == "AppGuard - Service not running (blocking disabled)" ? TrayIcon : null);
     }
 
     [Fact]
@@ -93,8 +103,8 @@ public sealed class HelperTests : IDisposable
         {
             form.Controls.OfType<ComboBox>().Single().SelectedItem = MatchBy.Path;
             form.Controls.OfType<TextBox>().Single().Text = "game.exe\r\n\r\n chat.exe ";
-            Click(form, "Save");
         });
+        Click(form, "Save");
 
         var saved = ConfigStore.Deserialize(WaitForMessage(IpcMessageType.SaveConfig).ConfigJson!);
         Assert.Equal(MatchBy.Path, saved.MatchBy);
@@ -112,7 +122,7 @@ public sealed class HelperTests : IDisposable
             new AllowListEntry { Key = "game.exe", ExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(119.5) }
         ];
         var settings = OpenSettings();
-        OnUi(() => Click(settings, "Temporary allows..."));
+        Click(settings, "Temporary allows...");
         var allows = WaitForForm<TemporaryAllowsForm>();
         var rows = OnUi(() => allows.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>()
             .Select(row => row.Cells[0].Value + " " + row.Cells[2].Value).ToArray());
@@ -120,7 +130,7 @@ public sealed class HelperTests : IDisposable
         OnUi(allows.Close);
 
         _allowList = new List<AllowListEntry>();
-        OnUi(() => Click(settings, "Temporary allows..."));
+        Click(settings, "Temporary allows...");
         var empty = WaitFor(() => Application.OpenForms.OfType<TemporaryAllowsForm>().FirstOrDefault(form => form != allows));
         Assert.Equal("No applications are currently on the temporary allow-list.", OnUi(() => empty.Controls.OfType<Label>().Single().Text));
     }
@@ -129,7 +139,7 @@ public sealed class HelperTests : IDisposable
     public void ClearTemporaryAllowsAsksTheService()
     {
         var settings = OpenSettings();
-        OnUi(() => Click(settings, "Clear temporary allows"));
+        Click(settings, "Clear temporary allows");
 
         Assert.Equal(Password, WaitForMessage(IpcMessageType.ClearAllowList).Password);
         CloseMessageBox("Temporary allows cleared.");
@@ -195,12 +205,8 @@ public sealed class HelperTests : IDisposable
 
     private Task<IpcMessage?> ServeAsync(IpcMessage message)
     {
-        lock (_received)
-        {
-            _received.Add(message);
-        }
-
-        // Messages sent one way get a reply nobody reads.
+        // Messages sent one way get a reply nobody reads. The reply is settled before the test
+        // can see the message.
         var reply = message.Type == IpcMessageType.Ping
             ? (_answerPing ? new IpcMessage { Type = IpcMessageType.Pong } : null)
             : new IpcMessage
@@ -209,6 +215,11 @@ public sealed class HelperTests : IDisposable
                 ConfigJson = ConfigStore.Serialize(_config),
                 AllowListJson = AllowListSerializer.Serialize(_allowList)
             };
+        lock (_received)
+        {
+            _received.Add(message);
+        }
+
         return Task.FromResult(reply);
     }
 
@@ -239,7 +250,6 @@ public sealed class HelperTests : IDisposable
 
     private void ClickTrayItem(string text)
     {
-        // Posted: the click opens a modal dialog, which the test answers afterwards.
         Post(() => TrayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == text).PerformClick());
     }
 
@@ -252,9 +262,12 @@ public sealed class HelperTests : IDisposable
         });
     }
 
+    /// <summary>
+    /// Posted: a click may open a modal dialog before it returns.
+    /// </summary>
     private static void Click(Form form, string text)
     {
-        form.Controls.OfType<Button>().Single(button => button.Text == text).PerformClick();
+        Post(() => form.Controls.OfType<Button>().Single(button => button.Text == text).PerformClick());
     }
 
     /// <summary>
