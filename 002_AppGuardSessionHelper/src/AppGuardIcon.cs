@@ -2,11 +2,11 @@ using System.Drawing;
 
 namespace AppGuard.SessionHelper;
 
+/// <summary>
+/// A placeholder tray icon, a plain drawn square: no icon art ships with the helper.
+/// </summary>
 internal static class AppGuardIcon
 {
-    /// <summary>
-    /// A plain drawn placeholder: no icon art ships with the helper.
-    /// </summary>
     public static Icon Create()
     {
         using var bitmap = new Bitmap(16, 16);

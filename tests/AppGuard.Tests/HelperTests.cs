@@ -182,6 +182,9 @@ public sealed class HelperTests : IDisposable
 
     static HelperTests()
     {
+        // The helper logs to a relative folder under Mono; beside the project it would break the
+        // next build's globs.
+        Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
         var thread = new Thread(() =>
         {
             foreach (var (started, ended) in Runs.GetConsumingEnumerable())
