@@ -63,21 +63,21 @@ public sealed class HelperTests : IDisposable
         Assert.Equal(30000, OnUi(() => GetField<System.Windows.Forms.Timer>(_context, "_healthTimer").Interval));
 
         _answerPing = false;
-        OnUi(() => Invoke("OnHealthTimerTick", null, EventArgs.Empty));
-        WaitFor(() => TrayIcon.Text == "AppGuard - Service not running (blocking disabled)" ? TrayIcon : null);
-        WaitFor(() => OpenDialogs().FirstOrDefault(form => form.GetType().Name == "BalloonWindow"));
+        CheckHealthNow();
+        WaitForTrayText("AppGuard - Service not running (blocking disabled)");
+        WaitForMonoDialog("BalloonWindow");
 
         _answerPing = true;
-        OnUi(() => Invoke("OnHealthTimerTick", null, EventArgs.Empty));
-        WaitFor(() => TrayIcon.Text == "AppGuard - Running" ? TrayIcon : null);
+        CheckHealthNow();
+        WaitForTrayText("AppGuard - Running");
 
         // A reply that is no message at all is an error, which the tray shows too.
         _serviceCts.Cancel();
         using var garbled = new NamedPipeServerStream(IpcConstants.GetServicePipeName(), PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
-        OnUi(() => Invoke("OnHealthTimerTick", null, EventArgs.Empty));
+        CheckHealthNow();
         garbled.WaitForConnection();
         garbled.Write(Encoding.UTF8.GetBytes("garbled\n"), 0, 8);
-        WaitFor(() => TrayIcon.Text == "AppGuard - Service not running (blocking disabled)" ? TrayIcon : null);
+        WaitForTrayText("AppGuard - Service not running (blocking disabled)");
     }
 
     [Fact]
@@ -202,6 +202,15 @@ public sealed class HelperTests : IDisposable
 
     private static void Post(Action action) => _uiContext.Post(_ => action(), null);
 
+    private void CheckHealthNow() => OnUi(() => Invoke("OnHealthTimerTick", null, EventArgs.Empty));
+
+    private void WaitForTrayText(string text) => WaitFor(() => TrayIcon.Text == text ? TrayIcon : null);
+
+    /// <summary>
+    /// A dialog of Mono's own, such as its MessageBox or the tray's balloon, found by type name.
+    /// </summary>
+    private Form WaitForMonoDialog(string typeName) => WaitFor(() => OpenDialogs().FirstOrDefault(form => form.GetType().Name == typeName));
+
     private IEnumerable<Form> OpenDialogs() => Application.OpenForms.Cast<Form>().Where(form => form != _host);
 
     private NotifyIcon TrayIcon => GetField<NotifyIcon>(_context, "_trayIcon");
@@ -278,10 +287,10 @@ public sealed class HelperTests : IDisposable
     /// </summary>
     private void CloseMessageBox(string expectedText)
     {
-        var box = WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "MessageBoxForm"));
+        var box = WaitForMonoDialog("MessageBoxForm");
         Assert.Equal(expectedText, OnUi(() => GetField<string>(box, "msgbox_text")));
         Post(box.Close);
-        WaitFor(() => Application.OpenForms.Cast<Form>().Contains(box) ? null : box);
+        WaitFor(() => OpenDialogs().Contains(box) ? null : box);
     }
 
     private void CloseAndWait(Form form)
