@@ -68,6 +68,9 @@ public sealed class TrayApplicationContext : ApplicationContext
         // MainForm.
         _hostForm.Load += (_, _) => _hostForm.Hide();
         _hostForm.Shown += (_, _) => _hostForm.Hide();
+        // The handle is made here, on the UI thread, so InvokeRequired marshals pipe and health
+        // work that arrives before the message loop starts.
+        _ = _hostForm.Handle;
 
         MainForm = _hostForm;
 
@@ -119,8 +122,8 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     private void UpdateTrayHealthStatus(bool healthy, bool showNotification)
     {
-        // The host form's handle must exist for BeginInvoke; it is created with the form, which is
-        // MainForm before this can run.
+        // The host form's handle must exist for BeginInvoke; the constructor creates it before this
+        // can run.
         if (_hostForm.InvokeRequired)
         {
             _hostForm.BeginInvoke(() => UpdateTrayHealthStatus(healthy, showNotification));

@@ -43,9 +43,6 @@ public sealed class HelperTests : IDisposable
         Assert.True(started.Task.Wait(15000), "The previous helper did not end.");
         _context = started.Task.Result;
         _host = _context.MainForm!;
-        // Until the run creates the host form's handle, the helper would show its dialogs on the
-        // pipe's thread.
-        WaitFor(() => _host.IsHandleCreated ? _host : null);
     }
 
     [Fact]
