@@ -12,4 +12,4 @@ if [ -z "${DISPLAY:-}" ]; then
     sleep 1
 fi
 
-exec mono 002_AppGuardSessionHelper/bin/Debug/net48/AppGuard.SessionHelper.exe
+exec mono AppGuard.SessionHelper/bin/Debug/net48/AppGuard.SessionHelper.exe
