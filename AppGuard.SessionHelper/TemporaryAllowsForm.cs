@@ -27,7 +27,7 @@ public sealed class TemporaryAllowsForm : Form
                 : "These applications were approved and can run until the expiry time shown."
         };
 
-        var listView = new DataGridView
+        var grid = new DataGridView
         {
             Location = new Point(12, 58),
             Size = new Size(516, 220),
@@ -39,18 +39,18 @@ public sealed class TemporaryAllowsForm : Form
             RowHeadersVisible = false
         };
 
-        listView.Columns.Add(new DataGridViewTextBoxColumn
+        grid.Columns.Add(new DataGridViewTextBoxColumn
         {
             Name = "Entry",
             HeaderText = "Application"
         });
-        listView.Columns.Add(new DataGridViewTextBoxColumn
+        grid.Columns.Add(new DataGridViewTextBoxColumn
         {
             Name = "Expires",
             HeaderText = "Expires",
             FillWeight = 80
         });
-        listView.Columns.Add(new DataGridViewTextBoxColumn
+        grid.Columns.Add(new DataGridViewTextBoxColumn
         {
             Name = "Remaining",
             HeaderText = "Time left",
@@ -69,7 +69,7 @@ public sealed class TemporaryAllowsForm : Form
                 : FormatRemaining(remaining);
 
             // Shows the local time in the short general format of the current culture.
-            listView.Rows.Add(entry.Key, expiresLocal.ToString("g"), remainingText);
+            grid.Rows.Add(entry.Key, expiresLocal.ToString("g"), remainingText);
         }
 
         var closeButton = new Button
@@ -81,7 +81,7 @@ public sealed class TemporaryAllowsForm : Form
         };
 
         AcceptButton = closeButton;
-        Controls.AddRange([label, listView, closeButton]);
+        Controls.AddRange([label, grid, closeButton]);
     }
 
     /// <summary>
