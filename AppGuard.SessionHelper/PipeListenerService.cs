@@ -149,9 +149,9 @@ public static class ServiceClient
 {
     public static async Task<bool> VerifyPasswordAsync(string password, CancellationToken cancellationToken = default)
     {
-        var serviceList = IpcConstants.GetServicePipeName();
+        var pipeName = IpcConstants.GetServicePipeName();
         var response = await NamedPipeMessenger.SendAndReceiveAsync(
-            serviceList,
+            pipeName,
             new IpcMessage
             {
                 Type = IpcMessageType.VerifyPassword,
@@ -166,7 +166,7 @@ public static class ServiceClient
 
     public static async Task SendAuthResponseAsync(string requestId, bool approved, CancellationToken cancellationToken = default)
     {
-        var serviceList = IpcConstants.GetServicePipeName();
+        var pipeName = IpcConstants.GetServicePipeName();
         var message = new IpcMessage
         {
             Type = IpcMessageType.AuthResponse,
@@ -176,7 +176,7 @@ public static class ServiceClient
 
         // One-way send; no reply is read, so the service's acceptance of the answer is not
         // checked.
-        await NamedPipeMessenger.SendAsync(serviceList, message, cancellationToken);
+        await NamedPipeMessenger.SendAsync(pipeName, message, cancellationToken);
     }
 
     public static async Task<AppGuard.Core.Config.AppGuardConfig?> GetConfigAsync(string password, CancellationToken cancellationToken = default)
