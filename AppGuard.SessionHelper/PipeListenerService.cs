@@ -1,4 +1,5 @@
 using AppGuard.Core.AllowList;
+using AppGuard.Core.Config;
 using AppGuard.Core.Ipc;
 using System;
 using System.Collections.Generic;
@@ -179,7 +180,7 @@ public static class ServiceClient
         await NamedPipeMessenger.SendAsync(pipeName, message, cancellationToken);
     }
 
-    public static async Task<AppGuard.Core.Config.AppGuardConfig?> GetConfigAsync(string password, CancellationToken cancellationToken = default)
+    public static async Task<AppGuardConfig?> GetConfigAsync(string password, CancellationToken cancellationToken = default)
     {
         var response = await NamedPipeMessenger.SendAndReceiveAsync(
             IpcConstants.GetServicePipeName(),
@@ -198,12 +199,12 @@ public static class ServiceClient
             return null;
         }
 
-        return AppGuard.Core.Config.ConfigStore.Deserialize(response.ConfigJson);
+        return ConfigStore.Deserialize(response.ConfigJson);
     }
 
     public static async Task<(bool Success, string? Error)> SaveConfigAsync(
         string password,
-        AppGuard.Core.Config.AppGuardConfig config,
+        AppGuardConfig config,
         CancellationToken cancellationToken = default)
     {
         var response = await NamedPipeMessenger.SendAndReceiveAsync(
@@ -213,7 +214,7 @@ public static class ServiceClient
                 Type = IpcMessageType.SaveConfig,
                 RequestId = Guid.NewGuid().ToString("N"),
                 Password = password,
-                ConfigJson = AppGuard.Core.Config.ConfigStore.Serialize(config)
+                ConfigJson = ConfigStore.Serialize(config)
             },
             cancellationToken);
 
@@ -254,7 +255,7 @@ public static class ServiceClient
         }
     }
 
-    public static async Task<(IReadOnlyList<AppGuard.Core.AllowList.AllowListEntry>? Entries, string? Error)> GetAllowListAsync(
+    public static async Task<(IReadOnlyList<AllowListEntry>? Entries, string? Error)> GetAllowListAsync(
         string password,
         CancellationToken cancellationToken = default)
     {
@@ -277,10 +278,10 @@ public static class ServiceClient
         if (string.IsNullOrWhiteSpace(response.AllowListJson))
         {
             // Success with no payload means an empty list, not an error.
-            return (Array.Empty<AppGuard.Core.AllowList.AllowListEntry>(), null);
+            return (Array.Empty<AllowListEntry>(), null);
         }
 
-        return (AppGuard.Core.AllowList.AllowListSerializer.Deserialize(response.AllowListJson), null);
+        return (AllowListSerializer.Deserialize(response.AllowListJson), null);
     }
 
     public static async Task<(bool Success, string? Error)> ClearAllowListAsync(
