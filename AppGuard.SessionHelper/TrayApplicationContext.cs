@@ -189,7 +189,7 @@ public sealed class TrayApplicationContext : ApplicationContext
 
             // ConfigureAwait(true) keeps the retries on the UI thread, so the _sessionId read and
             // log calls stay there.
-            await Task.Delay(System.TimeSpan.FromSeconds(5)).ConfigureAwait(true);
+            await Task.Delay(TimeSpan.FromSeconds(5)).ConfigureAwait(true);
         }
     }
 
@@ -218,10 +218,9 @@ public sealed class TrayApplicationContext : ApplicationContext
             return;
         }
 
-        var password = dlg.Password;
         // The password goes to the service twice, here to fetch config and then to ConfigForm,
         // which presumably uses it for later calls.
-        _ = OpenSettingsAsync(password);
+        _ = OpenSettingsAsync(dlg.Password);
     }
 
     private async Task OpenSettingsAsync(string password)
